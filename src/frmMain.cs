@@ -195,13 +195,13 @@ namespace ROICalibrationV3
                 // 2 bytes = "OK" in ASCII
                 if (serialPort.incomingSerialData_payload[0] != 0x4F || serialPort.incomingSerialData_payload[1] != 0x4B)
                 {
-                    return (false, RaiseErrorMessage("AdokVision: the answer does not start with \"OK\"", errorCode: 1));
+                    return (false, LogErrorAndGetMessageBoxText("AdokVision: the answer does not start with \"OK\"", errorCode: 1));
                 }
 
                 // 1 byte = length of the answer packet.
                 else if (serialPort.incomingSerialData_payload[2] != 0x03)
                 {
-                    return (false, RaiseErrorMessage($"AdokVision: the answer announced an unexpected length. The expected length to be announced is 3 (we received {serialPort.incomingSerialData_payload[2]})", errorCode: 2));
+                    return (false, LogErrorAndGetMessageBoxText($"AdokVision: the answer announced an unexpected length. The expected length to be announced is 3 (we received {serialPort.incomingSerialData_payload[2]})", errorCode: 2));
                 }
 
                 // 1 byte = Command byte.
@@ -209,7 +209,7 @@ namespace ROICalibrationV3
                          serialPort.incomingSerialData_payload[3] != 0x31 &&
                          serialPort.incomingSerialData_payload[3] != 0x32)
                 {
-                    return (false, RaiseErrorMessage($"AdokVision: the answer command byte is invalid : it should be either 0x30 or 0x31 or 0x32 (we received {serialPort.incomingSerialData_payload[3]})", errorCode: 3));
+                    return (false, LogErrorAndGetMessageBoxText($"AdokVision: the answer command byte is invalid : it should be either 0x30 or 0x31 or 0x32 (we received {serialPort.incomingSerialData_payload[3]})", errorCode: 3));
                 }
 
                 // 2 bytes = CRC
@@ -217,7 +217,7 @@ namespace ROICalibrationV3
                             (serialPort.incomingSerialData_payload[3] == 0x31 && serialPort.incomingSerialData_payload[4] == 0x2B && serialPort.incomingSerialData_payload[5] == 0x83) || // CRC for CommandByte 0x31
                             (serialPort.incomingSerialData_payload[3] == 0x32 && serialPort.incomingSerialData_payload[4] == 0xAB && serialPort.incomingSerialData_payload[5] == 0x81)))   // CRC for CommandByte 0x32
                 {
-                    return (false, RaiseErrorMessage($"AdokVision: the answer CRC16 is incorrect", errorCode: 4));
+                    return (false, LogErrorAndGetMessageBoxText($"AdokVision: the answer CRC16 is incorrect", errorCode: 4));
                 }
 
                 switch (serialPort.incomingSerialData_payload[3])
@@ -226,9 +226,9 @@ namespace ROICalibrationV3
                         AppendLineToLog("AdokVision indicated that the calibration SUCCEEDED");
                         return (true, "");
                     case 0x31: // Calibration Failed
-                        return (false, RaiseErrorMessage("AdokVision: AdokVision indicated that the calibration FAILED", errorCode: 5));
+                        return (false, LogErrorAndGetMessageBoxText("AdokVision: AdokVision indicated that the calibration FAILED", errorCode: 5));
                     case 0x32: // Incorrect CRC
-                        return (false, RaiseErrorMessage("AdokVision: AdokVision indicated that it received an incorrect CRC", errorCode: 7));
+                        return (false, LogErrorAndGetMessageBoxText("AdokVision: AdokVision indicated that it received an incorrect CRC", errorCode: 7));
                     // Unreachable, because the checks above allow only 0x30, 0x31 or 0x32 to get
                     // here.
                     default:
@@ -238,17 +238,16 @@ namespace ROICalibrationV3
             else
             {
                 // Timeout
-                return (false, RaiseErrorMessage("AdokVision: the timeout is OVER; AdokVision failed to answer", errorCode: 6));
+                return (false, LogErrorAndGetMessageBoxText("AdokVision: the timeout is OVER; AdokVision failed to answer", errorCode: 6));
             }
             
         }
 
         /// <summary>
         /// Maps a code to the French operator text and logs the English detail. Codes 1 to 7 get
-        /// the calibration failure prefix; 10 to 12 are startup errors. Despite the name, it only
-        /// logs and returns the text; nothing is thrown.
+        /// the calibration failure prefix; 10 to 12 are startup errors. Nothing is thrown.
         /// </summary>
-        private string RaiseErrorMessage(string errorMessageLog, int errorCode = 0)
+        private string LogErrorAndGetMessageBoxText(string errorMessageLog, int errorCode = 0)
         {
             String errorMessageMsgBox;
             switch (errorCode)
@@ -296,7 +295,7 @@ namespace ROICalibrationV3
         /// </summary>
         private void ExitWithErrorMessage(string errorMessageLog, int errorCode = 0)
         {
-            MessageBox.Show(RaiseErrorMessage(errorMessageLog, errorCode), messageBoxTitle);
+            MessageBox.Show(LogErrorAndGetMessageBoxText(errorMessageLog, errorCode), messageBoxTitle);
             ExitCleanly();
         }
 
